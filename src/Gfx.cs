@@ -48,6 +48,10 @@ internal static class Gfx
             Secondary = Parse(cfg.ColorSecondary);
         }
 
+        /// <summary>Meta text colour: the user's Secondary where it applies, at the skin's alpha.</summary>
+        public static SKColor Meta(SKColor skin) =>
+            !MatchCover && Secondary is { } s ? s.WithAlpha(skin.Alpha) : skin;
+
         static SKColor? Parse(string hex)
         {
             if (string.IsNullOrWhiteSpace(hex)) return null;

@@ -166,7 +166,7 @@ public sealed class LyricsView : Control
             case "visual": DrawVisual(canvas, w, h); break;
             case "constellation": DrawConstellation(canvas, w, h); break;
             default:
-                Styles.Draw(style, canvas, _player, w, h, _pulse, _clock.Elapsed.TotalSeconds);
+                LyrAh.Styles.Draw(style, canvas, _player, w, h, _pulse, _clock.Elapsed.TotalSeconds);
                 break;
         }
         // Pops the fade layer first; the Restore after it matches the Save before the transforms.

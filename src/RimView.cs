@@ -11,6 +11,20 @@ using System.Diagnostics;
 namespace LyrAh;
 
 /// <summary>
+/// What the rim keeps between frames. Each view that draws a rim has its own.
+/// </summary>
+public sealed class RimState
+{
+    public double Pulse;                             // decaying kick on a new line/word
+    /// <summary>
+    /// Starting at -2 rather than -1 means the first frame always registers a change, even when the
+    /// player reports index -1 for "no line".
+    /// </summary>
+    public int LastLine = -2, LastWord = -2;
+    public double Level = 0.5;                       // smoothed rim intensity
+}
+
+/// <summary>
 /// Draws the ambient light rim around the stage. It swells on each new lyric
 /// line and word, and rides the beat and bass levels while a track plays.
 /// </summary>
@@ -19,14 +33,7 @@ public sealed class RimView : Control
     private readonly Player _player;
     private readonly Config _cfg;
     private readonly BeatEngine _beat;
-    private double _pulse;                           // decaying kick on a new line/word
-    private readonly Stopwatch _clock = Stopwatch.StartNew();
-    /// <summary>
-    /// Starting at -2 rather than -1 means the first frame always registers a change, even when the
-    /// player reports index -1 for "no line".
-    /// </summary>
-    private int _lastLine = -2, _lastWord = -2;
-    private double _level = 0.5;                     // smoothed rim intensity
+    private readonly RimState _state = new();
 
     public RimView(Player player, Config cfg, BeatEngine beat)
     {
@@ -45,47 +52,55 @@ public sealed class RimView : Control
         float w = (float)Bounds.Width, h = (float)Bounds.Height;
         if (w < 10 || h < 10) return;
         canvas.Clear(SKColors.Transparent);
+        RimRenderer.Draw(canvas, _player, _cfg, _beat, _state, w, h);
+    }
+}
 
-        bool playing = _player.Snapshot?.Playing == true;
+/// <summary>The rim's drawing, on top of whatever the canvas already holds.</summary>
+public static class RimRenderer
+{
+    public static void Draw(SKCanvas canvas, Player player, Config cfg, BeatEngine beatEngine, RimState s, float w, float h)
+    {
+        bool playing = player.Snapshot?.Playing == true;
         // pulse on new line, then on each word as it becomes current
-        if (_player.CurrentLineIndex != _lastLine)
+        if (player.CurrentLineIndex != s.LastLine)
         {
-            _lastLine = _player.CurrentLineIndex;
+            s.LastLine = player.CurrentLineIndex;
             // Resetting the word to -2 makes the first word of the new line count as a change and
             // fire its own kick.
-            _lastWord = -2;
-            _pulse = 1.0;
+            s.LastWord = -2;
+            s.Pulse = 1.0;
         }
-        int wi = CurrentWordIndex();
+        int wi = CurrentWordIndex(player);
         // A word change only raises the pulse to 0.55, never lowers it, so a word landing just
         // after a line kick does not cut that kick short.
-        if (wi != _lastWord) { _lastWord = wi; if (wi >= 0) _pulse = Math.Max(_pulse, 0.55); }
+        if (wi != s.LastWord) { s.LastWord = wi; if (wi >= 0) s.Pulse = Math.Max(s.Pulse, 0.55); }
         // Decay is per frame, not per second: after 30 frames the pulse is about 0.93^30 ≈ 0.11,
         // so the fade speed follows the frame rate.
-        _pulse *= 0.93;
+        s.Pulse *= 0.93;
 
-        double beat = _beat.Pulse, bass = _beat.BassLevel;
+        double beat = beatEngine.Pulse, bass = beatEngine.BassLevel;
         // Base level reads the bass: a calm structural glow, with transients
         // layered on top, so the rim behaves like light riding the track.
-        double target = playing ? Math.Clamp(0.34 + 0.26 * _pulse + 0.52 * beat + 0.30 * bass, 0.0, 1.12) : 0.16;
+        double target = playing ? Math.Clamp(0.34 + 0.26 * s.Pulse + 0.52 * beat + 0.30 * bass, 0.0, 1.12) : 0.16;
         // Moves 9% of the remaining gap per frame, which eases the level toward the target instead
         // of jumping.
-        _level += (target - _level) * 0.09;
+        s.Level += (target - s.Level) * 0.09;
         // When paused the target is 0.16, so the level settles above 0.02 and the rim stays
         // faintly lit rather than vanishing.
-        bool rimVisible = _level > 0.02;
+        bool rimVisible = s.Level > 0.02;
         if (!rimVisible) return;
 
         // The target can reach 1.12, so the level is clamped here; without the clamp a level of
         // 1.1 would overflow the byte cast.
-        byte a = (byte)(255 * Math.Clamp(_level, 0.0, 1.0));
+        byte a = (byte)(255 * Math.Clamp(s.Level, 0.0, 1.0));
 
         // One color per edge from the player, with the beat pumping the thickness.
-        var colors = _player.EdgeColors;
+        var colors = player.EdgeColors;
         // Example: a 600 px short side, thickness 1.0 and beat 0.5 give 600 * 0.016 * 1.15 ≈ 11
         // px. The 10 px floor keeps the rim visible on small windows and at low slider values.
-        float baseThick = Math.Max(10f, (float)(Math.Min(w, h) * 0.016f * _cfg.RimThickness * (1.0 + beat * 0.30)));
-        float glow = Math.Max(28f, (float)(Math.Min(w, h) * 0.075f * _cfg.RimGlow));
+        float baseThick = Math.Max(10f, (float)(Math.Min(w, h) * 0.016f * cfg.RimThickness * (1.0 + beat * 0.30)));
+        float glow = Math.Max(28f, (float)(Math.Min(w, h) * 0.075f * cfg.RimGlow));
 
         void Edge(SKRect rect, SKColor color)
         {
@@ -126,7 +141,7 @@ public sealed class RimView : Control
         {
             Style = SKPaintStyle.Stroke,
             StrokeWidth = 2.2f,
-            Color = new SKColor(255, 255, 255, (byte)(120 * Math.Clamp(_level, 0.0, 1.0))),
+            Color = new SKColor(255, 255, 255, (byte)(120 * Math.Clamp(s.Level, 0.0, 1.0))),
             IsAntialias = true
         })
         {
@@ -134,7 +149,7 @@ public sealed class RimView : Control
             {
                 // The color from the initializer is replaced on every call, so only this 170-based
                 // alpha ever takes effect.
-                line.Color = color.WithAlpha((byte)(170 * Math.Clamp(_level, 0.0, 1.0)));
+                line.Color = color.WithAlpha((byte)(170 * Math.Clamp(s.Level, 0.0, 1.0)));
                 canvas.DrawLine(a, b, line);
             }
             Line(new SKPoint(0, 1), new SKPoint(w, 1), colors[0]);
@@ -145,13 +160,13 @@ public sealed class RimView : Control
 
     }
 
-    private int CurrentWordIndex()
+    private static int CurrentWordIndex(Player player)
     {
-        var lines = _player.Lines;
-        int li = _player.CurrentLineIndex;
+        var lines = player.Lines;
+        int li = player.CurrentLineIndex;
         if (lines == null || li < 0 || li >= lines.Count) return -1;
-        var spans = _player.SpansFor(li);
-        double pos = _player.Position;
+        var spans = player.SpansFor(li);
+        double pos = player.Position;
         for (int i = 0; i < spans.Count; i++)
             if (pos >= spans[i].Start && pos <= spans[i].End) return i;
         return -1;

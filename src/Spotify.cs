@@ -61,7 +61,7 @@ public sealed class Spotify
         listener.Prefixes.Add("http://127.0.0.1" + ":8765/");
         listener.Start();
 
-        var url = "https://accounts.spotify.com/authorize?response_type=code"
+        var url = Host("https://accounts.spotify.com") + "/authorize?response_type=code"
                 + "&client_id=" + Uri.EscapeDataString(clientId)
                 + "&scope=" + Uri.EscapeDataString(Scopes)
                 + "&redirect_uri=" + Uri.EscapeDataString(RedirectUri)
@@ -132,7 +132,7 @@ public sealed class Spotify
         try
         {
             using var content = new FormUrlEncodedContent(form);
-            using var resp = await Http.PostAsync("https://accounts.spotify.com/api/token", content);
+            using var resp = await Http.PostAsync(Host("https://accounts.spotify.com") + "/api/token", content);
             var body = await resp.Content.ReadAsStringAsync();
             if (!resp.IsSuccessStatusCode)
             {
@@ -175,7 +175,7 @@ public sealed class Spotify
         try
         {
             using var req = new HttpRequestMessage(HttpMethod.Get,
-                "https://api.spotify.com/v1/me/player/currently-playing");
+                Host("https://api.spotify.com") + "/v1/me/player/currently-playing");
             req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", _accessToken);
             using var resp = await Http.SendAsync(req);
             // 204 means nothing is playing, which is not an error, so LastError is cleared.
@@ -209,6 +209,13 @@ public sealed class Spotify
         }
         catch { return null; }
     }
+
+    /// <summary>
+    /// The base URL for a host: the LYRAH_SERVER setting where set (read on every call, so it
+    /// can point the program at stand-ins), else the real host.
+    /// </summary>
+    internal static string Host(string real) =>
+        Environment.GetEnvironmentVariable("LYRAH_SERVER") is { Length: > 0 } s ? s.TrimEnd('/') : real;
 
     /// <summary>
     /// Base64Url as PKCE needs it: padding dropped, '+' and '/' replaced by '-' and '_'.

@@ -180,8 +180,8 @@ public sealed class StageWindow : Window
                 break;
             case Key.B:                // B - cycle the scene background
                 // An unknown scene gives bi = -1, so B starts again at the first scene.
-                var bi = Array.FindIndex(Scenes.All, x => x.Id == _scene);
-                SetScene(Scenes.All[(bi + 1) % Scenes.All.Length].Id);
+                var bi = Array.FindIndex(Scenes.All, x => x.Key == _scene);
+                SetScene(Scenes.All[(bi + 1) % Scenes.All.Length].Key);
                 break;
             case Key.Left: _player.Nudge(-0.25); break;
             case Key.Right: _player.Nudge(0.25); break;

@@ -92,11 +92,11 @@ internal static class Styles
         double pos = player.Position;
         if (idx > 0)
             Gfx.CentreLine(canvas, lns[idx - 1].Text, w / 2f, h * 0.5f - 112f,
-                           Gfx.Regular, 29f, new SKColor(255, 255, 255, 92));
+                           Gfx.Regular, 29f, Gfx.Theme.Meta(new SKColor(255, 255, 255, 92)));
         Gfx.KaraokeLine(canvas, Spans(player, idx), pos, w / 2f, h * 0.5f, Gfx.Bold, 55f, SKColors.White, new SKColor(150, 148, 160), false, w * 0.94f);
         if (idx + 1 < lns.Count)
             Gfx.CentreLine(canvas, lns[idx + 1].Text, w / 2f, h * 0.5f + 112f,
-                           Gfx.Regular, 29f, new SKColor(255, 255, 255, 70));
+                           Gfx.Regular, 29f, Gfx.Theme.Meta(new SKColor(255, 255, 255, 70)));
     }
 
     // ------------------------------------------------- Living canvas
@@ -126,7 +126,7 @@ internal static class Styles
         var snap = player.Snapshot;
         if (snap != null)
             Gfx.CentreLine(canvas, snap.Title + " — " + snap.Artist, w / 2f, h * 0.8f,
-                           Gfx.Regular, 22f, new SKColor(255, 255, 255, 170));
+                           Gfx.Regular, 22f, Gfx.Theme.Meta(new SKColor(255, 255, 255, 170)));
 
         Gfx.KaraokeLine(canvas, Spans(player, idx), player.Position, w / 2f, h * 0.885f, Gfx.Bold, 47f, SKColors.White, new SKColor(168, 165, 160), false, w * 0.94f);
     }
