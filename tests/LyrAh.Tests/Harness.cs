@@ -157,7 +157,8 @@ public static class Harness
         Pump();
         using var frame = window.CaptureRenderedFrame()!;
         using var fb = frame.Lock();
-        var bmp = new SKBitmap(new SKImageInfo(fb.Size.Width, fb.Size.Height, SKColorType.Bgra8888, SKAlphaType.Premul));
+        var bmp = new SKBitmap(new SKImageInfo(fb.Size.Width, fb.Size.Height,
+            fb.Format == Avalonia.Platform.PixelFormat.Rgba8888 ? SKColorType.Rgba8888 : SKColorType.Bgra8888, SKAlphaType.Premul));
         var bytes = new byte[fb.RowBytes * fb.Size.Height];
         Marshal.Copy(fb.Address, bytes, 0, bytes.Length);
         for (int y = 0; y < fb.Size.Height; y++)
