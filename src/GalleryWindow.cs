@@ -2,6 +2,7 @@ using Avalonia;
 using Avalonia.Collections;
 using Avalonia.Controls;
 using Avalonia.Input;
+using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
@@ -194,12 +195,14 @@ public sealed class GalleryWindow : Window
         grid.Children.Add(allScroll);
         Content = grid;
 
-        KeyDown += (_, e) =>
+        // Tunnelling, so the arrows reach the gallery before keyboard navigation takes them to
+        // move focus between the buttons.
+        AddHandler(KeyDownEvent, (object? _, KeyEventArgs e) =>
         {
             if (e.Key == Key.Left) Step(-1);
             else if (e.Key == Key.Right) Step(1);
             else if (e.Key == Key.Escape) Close();
-        };
+        }, RoutingStrategies.Tunnel);
 
         RefreshInfo();
     }

@@ -26,7 +26,7 @@ public class StageTests
     }
 
     [AvaloniaFact]
-    public void StyleSceneAndFontKeys_StepWrapAndSave()
+    public void StyleSceneFontAndNudgeKeys_StepWrapAndSave()
     {
         var stage = OpenStage(WriteConfig(new JsonObject
         {
@@ -48,6 +48,13 @@ public class StageTests
         stage.KeyPress(Key.T, RawInputModifiers.None);
         Assert.Equal("Segoe UI", stage.CurrentFont);
         Assert.Equal("Segoe UI", SavedConfig()["font_cs"]!.GetValue<string>());
+
+        // Left and Right nudge the playing track's timing.
+        PumpUntil(() => stage.PlayerRef.Snapshot != null);
+        stage.KeyPress(Key.Right, RawInputModifiers.None);
+        stage.KeyPress(Key.Right, RawInputModifiers.None);
+        stage.KeyPress(Key.Left, RawInputModifiers.None);
+        Assert.Equal(0.25, SavedConfig()["offsets"]!["trk1paperlanterns"]!.GetValue<double>());
         stage.Close();
     }
 
@@ -124,6 +131,45 @@ public class StageTests
                 Assert.True(Colours(frame) > 20, $"{id} at {at}s drew a blank frame");
             }
         }
+        stage.Close();
+    }
+
+    static (double R, double B) MeanRB(SKBitmap f, int top, int bottom)
+    {
+        double r = 0, b = 0; int n = 0;
+        for (int y = top; y < bottom; y += 2)
+            for (int x = 0; x < f.Width; x += 2) { var p = f.GetPixel(x, y); r += p.Red; b += p.Blue; n++; }
+        return (r / n, b / n);
+    }
+
+    [AvaloniaFact]
+    public void EveryBackground_Draws_LiveCoverWithAndWithoutACover()
+    {
+        // Not connected: nothing plays and there is no cover.
+        var idle = OpenStage(WriteConfig(new JsonObject { ["rim_cs"] = false, ["scene_cs"] = "cover" }, connected: false), waitForLyrics: false);
+        Pump(5);
+        Assert.Null(idle.PlayerRef.Cover);
+        Assert.True(Colours(Frame(idle)) > 20);
+        idle.Close();
+
+        var stage = OpenStage(WriteConfig(new JsonObject { ["rim_cs"] = false, ["style_cs"] = "stack" }, at: 3, paused: true));
+        PumpUntil(() => stage.PlayerRef.Cover != null);
+        Pump(70);
+        var frames = new List<SKBitmap>();
+        foreach (var (key, _) in Scenes.All)
+        {
+            stage.ApplyScene(key);
+            frames.Add(Frame(stage));
+            Assert.True(Colours(frames[^1]) > 20, $"{key} drew a blank frame");
+        }
+        // The blurred cover: its red top above, its blue bottom below.
+        var (topR, topB) = MeanRB(frames[0], 0, frames[0].Height / 20);
+        var (bottomR, bottomB) = MeanRB(frames[0], frames[0].Height * 19 / 20, frames[0].Height);
+        Assert.True((topR - topB) - (bottomR - bottomB) > 8);
+        // Each scene draws something of its own.
+        for (int i = 0; i < frames.Count; i++)
+            for (int j = i + 1; j < frames.Count; j++)
+                Assert.NotEqual(Convert.ToBase64String(frames[i].Bytes), Convert.ToBase64String(frames[j].Bytes));
         stage.Close();
     }
 }
