@@ -189,6 +189,10 @@ internal sealed class SkiaOp : ICustomDrawOperation
         var feature = context.TryGetFeature(typeof(ISkiaSharpApiLeaseFeature)) as ISkiaSharpApiLeaseFeature;
         if (feature == null) return;
         using var lease = feature.Lease();
+        // Clipped to the control, so a view that shares its window draws over nothing else.
+        lease.SkCanvas.Save();
+        lease.SkCanvas.ClipRect(new SKRect(0, 0, (float)Bounds.Width, (float)Bounds.Height));
         _draw(lease.SkCanvas);
+        lease.SkCanvas.Restore();
     }
 }

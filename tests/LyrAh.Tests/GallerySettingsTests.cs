@@ -4,6 +4,7 @@ using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.LogicalTree;
+using SkiaSharp;
 using static LyrAh.Tests.Harness;
 
 namespace LyrAh.Tests;
@@ -25,6 +26,8 @@ public class GallerySettingsTests
     {
         var (stage, gallery) = OpenGallery();
         Assert.Equal("Constellation", Shown(gallery));
+        // The preview keeps to its row: the window's own background shows above it.
+        Assert.Equal(new SKColor(11, 9, 20), Frame(gallery).GetPixel(4, 4));
         gallery.KeyPress(Key.Left, RawInputModifiers.None);
         Assert.Equal("Codestyle Visual", Shown(gallery));
         gallery.KeyPress(Key.Right, RawInputModifiers.None);
