@@ -39,7 +39,6 @@ public sealed class MiniWindow : Window
         // The line is refreshed only while the window is shown.
         var timer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(200) };
         timer.Tick += (_, _) => Refresh();
-        Opened += (_, _) => { Refresh(); timer.Start(); };
         PropertyChanged += (_, e) =>
         {
             if (e.Property != IsVisibleProperty) return;
@@ -47,7 +46,7 @@ public sealed class MiniWindow : Window
         };
         Closing += (_, e) =>
         {
-            if (e.CloseReason == WindowCloseReason.ApplicationShutdown) { timer.Stop(); return; }
+            if (e.CloseReason == WindowCloseReason.ApplicationShutdown) return;
             e.Cancel = true;
             Hide();
             HiddenByUser?.Invoke();

@@ -202,8 +202,9 @@ public sealed class Player : IDisposable
     public void Dispose()
     {
         _disposed = true;
-        Cover?.Dispose();
-        PrevCover?.Dispose();
+        var (cover, prev) = (Cover, PrevCover);
         Cover = PrevCover = null;
+        cover?.Dispose();
+        prev?.Dispose();
     }
 }
