@@ -55,18 +55,6 @@ public sealed class Player : IDisposable
         if (_disposed) return;
         double now = _clock.Elapsed.TotalSeconds;
 
-        if (_poll is { IsCompleted: true })
-        {
-            Apply(_poll.IsCompletedSuccessfully ? _poll.Result : null, now);
-            _poll = null;
-        }
-        // At most one poll in flight, about once a second.
-        if (_poll == null && now - _lastPollAt >= 1)
-        {
-            _lastPollAt = now;
-            _poll = _spotify.PollAsync();
-        }
-
         if (_lyrics is { IsCompleted: true })
         {
             var result = _lyrics.IsCompletedSuccessfully ? _lyrics.Result : null;
@@ -79,6 +67,18 @@ public sealed class Player : IDisposable
         {
             SetCover(_cover.IsCompletedSuccessfully ? _cover.Result : null);
             _cover = null;
+        }
+
+        if (_poll is { IsCompleted: true })
+        {
+            Apply(_poll.IsCompletedSuccessfully ? _poll.Result : null, now);
+            _poll = null;
+        }
+        // At most one poll in flight, about once a second.
+        if (_poll == null && now - _lastPollAt >= 1)
+        {
+            _lastPollAt = now;
+            _poll = _spotify.PollAsync();
         }
 
         // The cross-fade runs over about a second of frames.

@@ -81,10 +81,11 @@ public class PlayerTests
         TickUntil(player, () => player.Snapshot?.TrackId == Track2);
         Assert.True(player.LyricsLoading);
         Assert.Null(player.Lines);
-        TickUntil(player, () => player.Lines != null && player.Cover != first);
-        Assert.Equal("Harbor lights are calling me home", player.Lines![0].Text);
+        TickUntil(player, () => player.Cover != first);
         Assert.Same(first, player.PrevCover);
         Assert.True(player.CoverFade < 1);
+        TickUntil(player, () => player.Lines != null);
+        Assert.Equal("Harbor lights are calling me home", player.Lines![0].Text);
         TickUntil(player, () => player.CoverFade >= 1);
     }
 
