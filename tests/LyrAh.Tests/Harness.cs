@@ -166,19 +166,6 @@ public static class Harness
         return bmp;
     }
 
-    /// <summary>How many pixels in the rectangle are within tol of the colour on every channel.</summary>
-    public static int CountNear(SKBitmap bmp, SKRectI r, SKColor c, int tol = 40)
-    {
-        int n = 0;
-        for (int y = r.Top; y < r.Bottom; y += 2)
-            for (int x = r.Left; x < r.Right; x += 2)
-            {
-                var p = bmp.GetPixel(x, y);
-                if (Math.Abs(p.Red - c.Red) <= tol && Math.Abs(p.Green - c.Green) <= tol && Math.Abs(p.Blue - c.Blue) <= tol) n++;
-            }
-        return n;
-    }
-
     /// <summary>Distinct colours in the frame (sampled), a measure of whether anything was drawn.</summary>
     public static int Colours(SKBitmap bmp)
     {
