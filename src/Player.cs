@@ -13,6 +13,7 @@ public sealed class Player : IDisposable
 {
     static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(12) };
     static readonly SKColor DefaultAccent = new(124, 140, 255), DefaultAccent2 = new(255, 110, 170);
+    static readonly SKColor[] DefaultEdges = [DefaultAccent, DefaultAccent2, DefaultAccent, DefaultAccent2];
 
     readonly Config _cfg;
     readonly Spotify _spotify;
@@ -41,7 +42,7 @@ public sealed class Player : IDisposable
     public SKColor Accent { get; private set; } = DefaultAccent;
     public SKColor Accent2 { get; private set; } = DefaultAccent2;
     /// <summary>Top, right, bottom, left.</summary>
-    public SKColor[] EdgeColors { get; private set; } = [DefaultAccent, DefaultAccent2, DefaultAccent, DefaultAccent2];
+    public SKColor[] EdgeColors { get; private set; } = DefaultEdges;
 
     public Player(Config cfg)
     {
@@ -129,7 +130,7 @@ public sealed class Player : IDisposable
         if (bmp == null)
         {
             Accent = DefaultAccent; Accent2 = DefaultAccent2;
-            EdgeColors = [DefaultAccent, DefaultAccent2, DefaultAccent, DefaultAccent2];
+            EdgeColors = DefaultEdges;
             return;
         }
         int w = bmp.Width, h = bmp.Height;
