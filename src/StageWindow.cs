@@ -158,7 +158,7 @@ public sealed class StageWindow : Window
     {
         switch (e.Key)
         {
-            case Key.Enter: new SetupWindow(_cfg).Show(); break;
+            case Key.Enter: new SetupWindow(_cfg).Show(this); break;
             case Key.S:
                 var i = Array.FindIndex(StyleList, s => s.Id == _style);
                 var dir = e.KeyModifiers.HasFlag(KeyModifiers.Shift) ? -1 : 1;
@@ -239,7 +239,7 @@ public sealed class StageWindow : Window
         // Clearing the field on Closed lets the next open make a new window, because a closed
         // Avalonia window cannot be shown again.
         _settings.Closed += (_, _) => _settings = null;
-        _settings.Show();
+        _settings.Show(this);
     }
 
     private GalleryWindow? _gallery;
@@ -256,7 +256,7 @@ public sealed class StageWindow : Window
         // Same rule as Settings: only one gallery exists at a time, and it is rebuilt after it
         // closes.
         _gallery.Closed += (_, _) => _gallery = null;
-        _gallery.Show();
+        _gallery.Show(this);
     }
 
     public Player PlayerRef => _player;

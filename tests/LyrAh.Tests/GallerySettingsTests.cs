@@ -25,6 +25,8 @@ public class GallerySettingsTests
     public void Gallery_BrowsesBothWaysWrapping_AndSelectAppliesWithToast()
     {
         var (stage, gallery) = OpenGallery();
+        // Owned by the stage, so it stays above the topmost stage.
+        Assert.Same(stage, gallery.Owner);
         Assert.Equal("Constellation", Shown(gallery));
         // The preview keeps to its row: the window's own background shows above it.
         Assert.Equal(new SKColor(11, 9, 20), Frame(gallery).GetPixel(4, 4));
@@ -95,6 +97,7 @@ public class GallerySettingsTests
         var stage = OpenStage(WriteConfig(new JsonObject { ["style_cs"] = "aurora", ["scene_cs"] = "cover" }), waitForLyrics: false);
         Click(Menu(stage, "Settings..."));
         var settings = LastOpened<SettingsWindow>();
+        Assert.Same(stage, settings.Owner);
         var combos = settings.GetLogicalDescendants().OfType<ComboBox>().ToList();
         Assert.Equal("Aurora", combos[0].SelectedItem);
 

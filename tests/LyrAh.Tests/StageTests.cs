@@ -105,7 +105,7 @@ public class StageTests
 
         int before = Opened.Count;
         stage.KeyPress(Key.Enter, RawInputModifiers.None);
-        Assert.IsType<SetupWindow>(Opened.Skip(before).Single());
+        Assert.Same(stage, Assert.IsType<SetupWindow>(Opened.Skip(before).Single()).Owner);
         stage.Close();
     }
 
