@@ -26,7 +26,8 @@ internal static class Gfx
         { "Segoe UI", "Arial", "Georgia", "Trebuchet MS", "Verdana", "Tahoma", "Times New Roman", "Consolas" };
 
     public static readonly SKTypeface Serif = SKTypeface.FromFamilyName("Georgia", SKFontStyle.Bold) ?? SKTypeface.Default;
-    public static readonly SKTypeface Mono = SKTypeface.FromFamilyName("Cascadia Code")
+    // MatchFamily gives null for a missing family, where FromFamilyName would give a substitute.
+    public static readonly SKTypeface Mono = SKFontManager.Default.MatchFamily("Cascadia Code")
                                              ?? SKTypeface.FromFamilyName("Consolas") ?? SKTypeface.Default;
     public static readonly SKTypeface Emoji = SKTypeface.FromFamilyName("Segoe UI Emoji") ?? SKTypeface.Default;
 

@@ -85,7 +85,7 @@ public sealed class BeatEngine : IDisposable
             _capture.StartRecording();
             Running = true;
         }
-        catch { _capture = null; Running = false; }   // unavailable → silent, never throws
+        catch { try { _capture?.Dispose(); } catch { } _capture = null; Running = false; }   // unavailable → silent, never throws
     }
 
     /// <summary>

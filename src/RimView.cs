@@ -51,7 +51,6 @@ public sealed class RimView : Control
     {
         float w = (float)Bounds.Width, h = (float)Bounds.Height;
         if (w < 10 || h < 10) return;
-        canvas.Clear(SKColors.Transparent);
         RimRenderer.Draw(canvas, _player, _cfg, _beat, _state, w, h);
     }
 }
@@ -113,9 +112,10 @@ public static class RimRenderer
             canvas.DrawRect(rect, paint);
         }
 
+        using (var blur = SKImageFilter.CreateBlur(glow, glow))
         using (var glowPaint = new SKPaint())
         {
-            glowPaint.ImageFilter = SKImageFilter.CreateBlur(glow, glow);
+            glowPaint.ImageFilter = blur;
             // Every band is drawn into one blurred layer, so overlapping bands blur together
             // rather than each being blurred on its own.
             canvas.SaveLayer(glowPaint);

@@ -45,10 +45,11 @@ internal static class Scenes
     /// <summary>Soft blurred color disc.</summary>
     private static void Blob(SKCanvas canvas, float cx, float cy, float r, SKColor color)
     {
+        using var blur = SKMaskFilter.CreateBlur(SKBlurStyle.Normal, r * 0.55f);
         using var paint = new SKPaint
         {
             Color = color,
-            MaskFilter = SKMaskFilter.CreateBlur(SKBlurStyle.Normal, r * 0.55f),
+            MaskFilter = blur,
         };
         canvas.DrawCircle(cx, cy, r * 0.5f, paint);
     }
@@ -81,7 +82,8 @@ internal static class Scenes
     private static void Starfield(SKCanvas canvas, Player player, float w, float h, double time)
     {
         // deep night base with faint accent washes
-        canvas.DrawRect(new SKRect(0, 0, w, h), new SKPaint { Color = new SKColor(3, 4, 12) });
+        using var bg = new SKPaint { Color = new SKColor(3, 4, 12) };
+        canvas.DrawRect(new SKRect(0, 0, w, h), bg);
         Blob(canvas, w * (0.26f + 0.05f * (float)Math.Sin(time * 0.05)), h * 0.30f,
             MathF.Min(w, h) * 0.55f, player.Accent.WithAlpha(40));
         Blob(canvas, w * 0.80f, h * (0.66f + 0.05f * (float)Math.Cos(time * 0.04)),
@@ -110,7 +112,8 @@ internal static class Scenes
     // steady speed, wrapping off the top.
     private static void Particles(SKCanvas canvas, Player player, float w, float h, double time)
     {
-        canvas.DrawRect(new SKRect(0, 0, w, h), new SKPaint { Color = new SKColor(5, 5, 9) });
+        using var bg = new SKPaint { Color = new SKColor(5, 5, 9) };
+        canvas.DrawRect(new SKRect(0, 0, w, h), bg);
         // soft accent wash bottom-center
         Blob(canvas, w * 0.5f, h * 0.85f, MathF.Min(w, h) * 0.7f, player.Accent.WithAlpha(36));
 
@@ -118,7 +121,7 @@ internal static class Scenes
         {
             var d = Dust[i];
             // steady independent rise
-            float dy = (float)((time * 0.014 * d.Tw) % 1.2);
+            float dy = (float)((time * 0.014 * d.Tw) % 1.1);
             // bottom (1.05) to above the top (-0.05): mote enters from the bottom
             float y = h * (1.05f - ((d.Y + dy) % 1.1f));
 
@@ -130,10 +133,11 @@ internal static class Scenes
             var color = i % 3 == 0 ? player.Accent2 : SKColors.White;
             // The alpha ranges from 90 to 180, so motes never fully disappear.
             byte a = (byte)(90 + 90 * Math.Abs(Math.Sin(time * 0.7 + d.Phase)));
+            using var blur = SKMaskFilter.CreateBlur(SKBlurStyle.Normal, d.R);
             using var mote = new SKPaint
             {
                 Color = color.WithAlpha(a),
-                MaskFilter = SKMaskFilter.CreateBlur(SKBlurStyle.Normal, d.R),
+                MaskFilter = blur,
                 IsAntialias = true,
             };
             // The blur radius equals the star radius and the disc is drawn 1.7 times larger, so a
@@ -145,13 +149,11 @@ internal static class Scenes
     // ---------------- waves: layered sine curves ----------------
     private static void Waves(SKCanvas canvas, Player player, float w, float h, double time)
     {
-        using (var bg = new SKPaint
-        {
-            Shader = SKShader.CreateLinearGradient(
+        using (var shader = SKShader.CreateLinearGradient(
                 new SKPoint(0, 0), new SKPoint(0, h),
                 new[] { new SKColor(6, 8, 18), new SKColor(3, 3, 7) },
-                SKShaderTileMode.Clamp),
-        })
+                SKShaderTileMode.Clamp))
+        using (var bg = new SKPaint { Shader = shader })
             canvas.DrawRect(new SKRect(0, 0, w, h), bg);
 
         int lines = 4;
@@ -186,7 +188,8 @@ internal static class Scenes
     // Three slow blobs, the third a whitened accent for a small pop of light.
     private static void Nebula(SKCanvas canvas, Player player, float w, float h, double time)
     {
-        canvas.DrawRect(new SKRect(0, 0, w, h), new SKPaint { Color = new SKColor(4, 3, 10) });
+        using var bg = new SKPaint { Color = new SKColor(4, 3, 10) };
+        canvas.DrawRect(new SKRect(0, 0, w, h), bg);
         float a = MathF.Min(w, h);
         // Slow orbital drift: three blobs orbit calm center positions.
         Blob(canvas, w * (0.30f + 0.07f * (float)Math.Sin(time * 0.06)), h * (0.34f + 0.06f * (float)Math.Cos(time * 0.05)), a * 0.85f, player.Accent.WithAlpha(66));

@@ -93,8 +93,8 @@ public sealed class SetupWindow : Window
     }
 
     /// <summary>
-    /// Chooses the pasted ID over the built-in one, saves a pasted ID before login so
-    /// Spotify.EffectiveClientId picks it up, then runs the browser login.
+    /// Chooses the pasted ID over the built-in one, saves the box (a cleared box clears the
+    /// saved ID) before login so Spotify.EffectiveClientId picks it up, then runs the browser login.
     /// </summary>
     async Task ConnectAsync()
     {
@@ -110,7 +110,7 @@ public sealed class SetupWindow : Window
         }
         // Saved before AuthorizeAsync because the new Spotify instance reads the ID from config,
         // not from this box.
-        if (id.Length > 0) { _cfg.ClientId = id; _cfg.Save(); }
+        _cfg.ClientId = id; _cfg.Save();
 
         _status.Text = "Opening your browser - approve access, then come back here.";
         var sp = new Spotify(_cfg);
@@ -125,8 +125,9 @@ public sealed class SetupWindow : Window
         }
         if (!ok)
         {
-            // LastError holds the token-endpoint reason when the exchange failed; after a timeout
-            // or cancel it may hold an older message or be empty.
+            // LastError holds the token-endpoint reason when the exchange failed, the error the
+            // redirect carried, or that no browser opened; after a timeout or cancel it may hold
+            // an older message or be empty.
             _status.Text = "That didn't complete. " + Spotify.LastError +
                            " Check the Client ID and that the redirect URI matches exactly, " +
                            "then try again.";

@@ -66,7 +66,7 @@ public sealed class Spotify
                 + "&scope=" + Uri.EscapeDataString(Scopes)
                 + "&redirect_uri=" + Uri.EscapeDataString(RedirectUri)
                 + "&code_challenge_method=S256&code_challenge=" + challenge;
-        OpenBrowser(url);
+        if (!OpenBrowser(url)) { LastError = "No browser could be opened"; return false; }
 
         string? code = null;
         var deadline = DateTimeOffset.Now.AddMinutes(5);
@@ -81,15 +81,19 @@ public sealed class Spotify
             if (await Task.WhenAny(getCtx, Task.Delay(1000, ct)) != getCtx) continue;
             var ctx = await getCtx;
             getCtx = null;
+            // A user who declines comes back with an error and no code.
+            var error = ctx.Request.QueryString["error"];
             var html = Encoding.UTF8.GetBytes(
                 "<html><body style='font-family:sans-serif;background:#111;color:#eee'>" +
-                "<h2>LyrAh is connected to Spotify.</h2><p>You can close this tab.</p></body></html>");
+                (error == null ? "<h2>LyrAh is connected to Spotify.</h2>" : "<h2>LyrAh was not connected to Spotify.</h2>") +
+                "<p>You can close this tab.</p></body></html>");
             ctx.Response.ContentType = "text/html";
             await ctx.Response.OutputStream.WriteAsync(html, ct);
             ctx.Response.Close();
-            // Every request gets the success page, even ones without a code; the loop only ends
-            // once a code arrives.
+            // Every request without an error gets the success page, even ones without a code; the
+            // loop only ends once a code or an error arrives.
             code = ctx.Request.QueryString["code"];
+            if (error != null) { LastError = "Spotify access was denied (" + error + ")"; break; }
             // Only stop once Spotify actually hands back a code. Other requests (a
             // favicon fetch, a prefetch) must not end the loop mid-login.
             if (code != null) break;
@@ -207,7 +211,11 @@ public sealed class Spotify
                 Playing: j["is_playing"]?.GetValue<bool>() ?? false,
                 ArtUrl: art);
         }
-        catch { return null; }
+        catch (Exception e)
+        {
+            LastError = $"No connection to Spotify ({e.GetType().Name})";
+            return null;
+        }
     }
 
     /// <summary>
@@ -223,12 +231,12 @@ public sealed class Spotify
     static string Base64Url(byte[] bytes) =>
         Convert.ToBase64String(bytes).TrimEnd('=').Replace('+', '-').Replace('/', '_');
 
-    static void OpenBrowser(string url)
+    static bool OpenBrowser(string url)
     {
         // UseShellExecute hands http(s) URLs to the OS default handler. A handler
-        // failure is non-fatal.
-        try { Process.Start(new ProcessStartInfo { FileName = url, UseShellExecute = true }); }
-        catch { }
+        // failure is non-fatal: it returns false for the login to end and say so.
+        try { Process.Start(new ProcessStartInfo { FileName = url, UseShellExecute = true }); return true; }
+        catch { return false; }
     }
 }
 

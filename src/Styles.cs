@@ -134,7 +134,8 @@ internal static class Styles
     // ------------------------------------------------------------ Glow
     private static void Glow(SKCanvas canvas, Player player, float w, float h, double pulse, double time)
     {
-        canvas.DrawRect(new SKRect(0, 0, w, h), new SKPaint { Color = new SKColor(3, 3, 5) });
+        using var bg = new SKPaint { Color = new SKColor(3, 3, 5) };
+        canvas.DrawRect(new SKRect(0, 0, w, h), bg);
 
         double breathe = 0.72 + 0.28 * Math.Sin(time * 0.8);
         byte a1 = (byte)(120 * breathe * (0.55 + 0.45 * pulse) + 30);
@@ -274,7 +275,8 @@ internal static class Styles
     // ------------------------------------------------------- Editorial
     private static void Editorial(SKCanvas canvas, Player player, float w, float h)
     {
-        canvas.DrawRect(new SKRect(0, 0, w, h), new SKPaint { Color = new SKColor(244, 239, 230) });
+        using var bg = new SKPaint { Color = new SKColor(244, 239, 230) };
+        canvas.DrawRect(new SKRect(0, 0, w, h), bg);
         var ink = new SKColor(20, 16, 12);
         var dim = new SKColor(168, 156, 138);
         float margin = w * 0.08f;
@@ -331,7 +333,8 @@ internal static class Styles
     // -------------------------------------------------- Code (+ icons)
     private static void Codestyle(SKCanvas canvas, Player player, float w, float h, bool icons, double time)
     {
-        canvas.DrawRect(new SKRect(0, 0, w, h), new SKPaint { Color = new SKColor(13, 17, 23) });
+        using var bg = new SKPaint { Color = new SKColor(13, 17, 23) };
+        canvas.DrawRect(new SKRect(0, 0, w, h), bg);
         float margin = w * 0.07f;
         var dots = new[] { new SKColor(255, 95, 86), new SKColor(255, 189, 46), new SKColor(39, 201, 63) };
         for (int i = 0; i < 3; i++)

@@ -56,6 +56,22 @@ public class RimMiniTests
     }
 
     [AvaloniaFact]
+    public void RimView_DrawsOverWhatIsBeneathIt()
+    {
+        var cfg = WriteConfig(at: 6, paused: true);
+        using var beat = new BeatEngine();
+        var window = new Window
+        {
+            Width = 400, Height = 300,
+            Content = new Grid { Children = { new Border { Background = Avalonia.Media.Brushes.Red }, new RimView(new Player(cfg), cfg, beat) } },
+        };
+        window.Show();
+        var f = Frame(window);
+        window.Close();
+        Assert.Equal(SKColors.Red, f.GetPixel(f.Width / 2, f.Height / 2));
+    }
+
+    [AvaloniaFact]
     public void MiniMode_ShowsTheLine_HidesOnClose_AndShowsAgain()
     {
         var stage = OpenStage(WriteConfig(at: 6, paused: true));

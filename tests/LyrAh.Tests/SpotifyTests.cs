@@ -51,6 +51,39 @@ public class SpotifyTests
         Assert.Equal("my-own-app", SavedConfig()["client_id"]!.GetValue<string>());
         Assert.Equal("my-own-app", Stub.ClientIds[^1]);
         ((Window)Opened[^1]).Close();
+
+        // Clearing the box again goes back to the built-in app.
+        var again = new SetupWindow(Config.Load());
+        again.Show();
+        again.GetLogicalDescendants().OfType<TextBox>().Single().Text = "";
+        Click(Find<Button>(again, "Login with Spotify"));
+        PumpUntil(() => Opened.Count > before + 2);
+        Assert.Equal(Spotify.EmbeddedClientId, Stub.ClientIds[^1]);
+        ((Window)Opened[^1]).Close();
+    }
+
+    [AvaloniaFact]
+    public void DeniedAccess_EndsTheLoginAtOnce_AndTheBrowserIsNotToldItConnected()
+    {
+        var setup = OpenSetup();
+        // A browser whose user denies: the redirect carries an error and no code.
+        var dir = Directory.CreateTempSubdirectory().FullName;
+        var page = Path.Combine(dir, "page.html");
+        var script = Path.Combine(dir, "xdg-open");
+        File.WriteAllText(script, $"#!/bin/sh\ncurl -s 'http://127.0.0.1:8765/callback?error=access_denied' > '{page}.part'; mv '{page}.part' '{page}'\n");
+        File.SetUnixFileMode(script, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", dir + ":" + path);
+        try
+        {
+            Click(Find<Button>(setup, "Login with Spotify"));
+            PumpUntil(() => File.Exists(page) && setup.GetLogicalDescendants().OfType<TextBlock>()
+                .Any(t => t.Text?.StartsWith("That didn't complete. Spotify access was denied") == true));
+        }
+        finally { Environment.SetEnvironmentVariable("PATH", path); }
+        Assert.DoesNotContain("is connected", File.ReadAllText(page));
+        Assert.True(setup.IsVisible);
+        setup.Close();
     }
 
     [Fact]
