@@ -18,8 +18,6 @@ internal static class Styles
     {
         var lines = player.Lines;
         if (lines == null || lines.Count == 0) return;
-        int idx = Math.Clamp(player.CurrentLineIndex, 0, lines.Count - 1);
-        double pos = player.Position;
 
         switch (style)
         {
@@ -87,15 +85,15 @@ internal static class Styles
 
         if (!withLines) return;
 
-        var lns = player.Lines;
-        int idx = Math.Clamp(player.CurrentLineIndex, 0, lns.Count - 1);
+        var lines = player.Lines;
+        int idx = Math.Clamp(player.CurrentLineIndex, 0, lines.Count - 1);
         double pos = player.Position;
         if (idx > 0)
-            Gfx.CentreLine(canvas, lns[idx - 1].Text, w / 2f, h * 0.5f - 112f,
+            Gfx.CentreLine(canvas, lines[idx - 1].Text, w / 2f, h * 0.5f - 112f,
                            Gfx.Regular, 29f, Gfx.Theme.Meta(new SKColor(255, 255, 255, 92)));
         Gfx.KaraokeLine(canvas, Spans(player, idx), pos, w / 2f, h * 0.5f, Gfx.Bold, 55f, SKColors.White, new SKColor(150, 148, 160), false, w * 0.94f);
-        if (idx + 1 < lns.Count)
-            Gfx.CentreLine(canvas, lns[idx + 1].Text, w / 2f, h * 0.5f + 112f,
+        if (idx + 1 < lines.Count)
+            Gfx.CentreLine(canvas, lines[idx + 1].Text, w / 2f, h * 0.5f + 112f,
                            Gfx.Regular, 29f, Gfx.Theme.Meta(new SKColor(255, 255, 255, 70)));
     }
 
@@ -171,8 +169,8 @@ internal static class Styles
         float total = widths.Sum() + space * Math.Max(spans.Count - 1, 0);
         float x = (w - total) / 2f;
         float anchor = h * 0.52f;
-        var (asc2, desc2) = Gfx.Metrics(Gfx.Bold, size);
-        float baseline2 = anchor - (asc2 + desc2) / 2;
+        var (asc, desc) = Gfx.Metrics(Gfx.Bold, size);
+        float baseline = anchor - (asc + desc) / 2;
 
         for (int i = 0; i < spans.Count; i++)
         {
@@ -184,7 +182,7 @@ internal static class Styles
                 byte alpha = (byte)(255 * Math.Min(d * 1.6, 1));
                 bool done = pos > spans[i].End;
                 var col = done ? new SKColor(255, 255, 255, alpha) : player.Accent.WithAlpha(alpha);
-                Gfx.Text(canvas, spans[i].Text, x, baseline2 + dy, Gfx.Bold, size, col);
+                Gfx.Text(canvas, spans[i].Text, x, baseline + dy, Gfx.Bold, size, col);
                 if (!done && d < 1)
                 {
                     using var dot = new SKPaint
@@ -192,7 +190,7 @@ internal static class Styles
                         Color = player.Accent.WithAlpha((byte)(120 * (1 - d))),
                         MaskFilter = SKMaskFilter.CreateBlur(SKBlurStyle.Normal, 6)
                     };
-                    canvas.DrawCircle(x + widths[i] / 2, baseline2 + dy + 44, 5f, dot);
+                    canvas.DrawCircle(x + widths[i] / 2, baseline + dy + 44, 5f, dot);
                 }
             }
             x += widths[i] + space;
@@ -216,15 +214,15 @@ internal static class Styles
         var scales = new float[spans.Count];
         var wsc = new float[spans.Count];
         float totalSc = 0;
-        float cx = (w - totalBase) / 2;
+        float baseX = (w - totalBase) / 2;
         for (int i = 0; i < spans.Count; i++)
         {
-            float mid = cx + baseW[i] / 2;
+            float mid = baseX + baseW[i] / 2;
             float d = Math.Abs(mid - w / 2) / Math.Max(w / 2, 1);
             scales[i] = (float)(1 + 0.95 * (1 - d * d));
             wsc[i] = Gfx.Measure(spans[i].Text, Gfx.Bold, baseSize * scales[i]);
             totalSc += wsc[i] + baseSize * 0.3f;
-            cx += baseW[i] + space;
+            baseX += baseW[i] + space;
         }
         totalSc -= baseSize * 0.3f;
 
@@ -236,39 +234,39 @@ internal static class Styles
         for (int i = 0; i < spans.Count; i++)
         {
             float size = baseSize * scales[i] * shrink;
-            float wsc2 = wsc[i] * shrink;
-            float mid = sx + wsc2 / 2;
+            float ww = wsc[i] * shrink;
+            float mid = sx + ww / 2;
             float d = Math.Abs(mid - w / 2) / Math.Max(w / 2, 1);
-            float y = anchorY + (float)(d * d) * 52f;
-            var (asc3, desc3) = Gfx.Metrics(Gfx.Bold, size);
-            float baseline3 = y - (asc3 + desc3) / 2;
+            float y = anchorY + d * d * 52f;
+            var (asc, desc) = Gfx.Metrics(Gfx.Bold, size);
+            float baseline = y - (asc + desc) / 2;
 
-            double hue = Gfx.Prog(spans[i], pos);
-            Gfx.Text(canvas, spans[i].Text, sx, baseline3, Gfx.Bold, size,
-                     new SKColor(255, 255, 255, (byte)(hue >= 1 ? 240 : 96)));
-            if (hue > 0 && hue < 1)
+            double prog = Gfx.Prog(spans[i], pos);
+            Gfx.Text(canvas, spans[i].Text, sx, baseline, Gfx.Bold, size,
+                     new SKColor(255, 255, 255, (byte)(prog >= 1 ? 240 : 96)));
+            if (prog > 0 && prog < 1)
             {
                 canvas.Save();
-                canvas.ClipRect(new SKRect(sx, 0, sx + wsc2 * (float)hue, h), SKClipOperation.Intersect);
-                Gfx.Text(canvas, spans[i].Text, sx, baseline3, Gfx.Bold, size, SKColors.White);
+                canvas.ClipRect(new SKRect(sx, 0, sx + ww * (float)prog, h), SKClipOperation.Intersect);
+                Gfx.Text(canvas, spans[i].Text, sx, baseline, Gfx.Bold, size, SKColors.White);
                 canvas.Restore();
             }
 
             // The icon sits centred above its word once the word is reached.
-            if (icons && hue > 0)
+            if (icons && prog > 0)
             {
                 string? emoji = IconMap.For(spans[i].Text);
                 if (emoji != null)
                 {
                     float es = size * 0.5f;
                     float ew = Gfx.Measure(emoji, Gfx.Emoji, es);
-                    var (asc4, desc4) = Gfx.Metrics(Gfx.Emoji, es);
-                    Gfx.Text(canvas, emoji, mid - ew / 2, baseline3 - size * 0.95f - (asc4 + desc4) / 2,
+                    var (ia, id) = Gfx.Metrics(Gfx.Emoji, es);
+                    Gfx.Text(canvas, emoji, mid - ew / 2, baseline - size * 0.95f - (ia + id) / 2,
                              Gfx.Emoji, es,
                              new SKColor(255, 255, 255, 235));
                 }
             }
-            sx += wsc2 + baseSize * 0.3f * shrink;
+            sx += ww + baseSize * 0.3f * shrink;
         }
     }
 
@@ -309,16 +307,16 @@ internal static class Styles
         foreach (var s in spans)
         {
             float ww = Gfx.Measure(s.Text, Gfx.Serif, 63f);
-            double hue = Gfx.Prog(s, pos);
+            double prog = Gfx.Prog(s, pos);
             Gfx.Text(canvas, s.Text, x, ty, Gfx.Serif, 63f, new SKColor(196, 186, 168));
-            if (hue > 0)
+            if (prog > 0)
             {
                 canvas.Save();
-                canvas.ClipRect(new SKRect(x, 0, x + ww * (float)hue, h), SKClipOperation.Intersect);
+                canvas.ClipRect(new SKRect(x, 0, x + ww * (float)prog, h), SKClipOperation.Intersect);
                 Gfx.Text(canvas, s.Text, x, ty, Gfx.Serif, 63f, ink);
                 canvas.Restore();
             }
-            if (hue > 0 && hue < 1)
+            if (prog > 0 && prog < 1)
             {
                 using var bar = new SKPaint { Color = player.Accent };
                 canvas.DrawRect(new SKRect(x, ty + 14, x + ww, ty + 19), bar);
@@ -353,8 +351,8 @@ internal static class Styles
         var green = new SKColor(126, 231, 135);
         var baseCol = new SKColor(201, 209, 217);
 
-        var (asc, desc) = Gfx.Metrics(Gfx.Mono, 34f);
         const float baseSz = 34f;
+        var (asc, desc) = Gfx.Metrics(Gfx.Mono, baseSz);
         float lineH = 64.6f;
         float anchor = h * 0.5f - lineH * 1.5f;
 
@@ -375,9 +373,9 @@ internal static class Styles
             for (int k = 0; k < spans.Count; k++)
             {
                 float ww = Gfx.Measure(spans[k].Text, Gfx.Mono, baseSz);
-                double hue = Gfx.Prog(spans[k], pos);
-                var col = hue >= 1 ? green : baseCol;
-                if (hue > 0 && hue < 1)
+                double prog = Gfx.Prog(spans[k], pos);
+                var col = prog >= 1 ? green : baseCol;
+                if (prog > 0 && prog < 1)
                 {
                     using var chip = new SKPaint { Color = new SKColor(33, 38, 45) };
                     canvas.DrawRect(new SKRect(x - 3, baseline + asc - 6, x + ww + 3, baseline + desc + 6), chip);
@@ -390,7 +388,7 @@ internal static class Styles
                 if (icons)
                 {
                     string? emoji = IconMap.For(spans[k].Text);
-                    if (emoji != null && hue > 0)
+                    if (emoji != null && prog > 0)
                     {
                         Gfx.Text(canvas, emoji, x + 4, baseline, Gfx.Emoji, baseSz * 0.92f, SKColors.White);
                         x += Gfx.Measure(emoji, Gfx.Emoji, baseSz * 0.92f) + 6;
@@ -398,7 +396,7 @@ internal static class Styles
                 }
                 x += space;
 
-                if (hue > 0 && hue < 1 && ((long)(time * 2) % 2 == 0))
+                if (prog > 0 && prog < 1 && ((long)(time * 2) % 2 == 0))
                     using (var caret = new SKPaint { Color = new SKColor(88, 166, 255) })
                         canvas.DrawRect(new SKRect(x - space + 2, baseline + asc - 4, x - space + 12, baseline + desc + 4), caret);
             }
@@ -469,30 +467,30 @@ internal static class Styles
         {
             var (lns, bw, bh) = Wrap(text, maxBubbleW, size);
             float left = right ? rightEdge - bw : leftEdge;
-            float right2 = right ? rightEdge : leftEdge + bw;
+            float rightX = right ? rightEdge : leftEdge + bw;
             float top = bottomY - bh;
             float radius = Math.Min(26f, bh / 2);
 
             using (var b = new SKPaint { Color = bg, IsAntialias = true })
             {
-                canvas.DrawRoundRect(new SKRect(left, top, right2, bottomY), radius, radius, b);
+                canvas.DrawRoundRect(new SKRect(left, top, rightX, bottomY), radius, radius, b);
                 if (tail)
                 {
-                    using var tail_path = new SKPath();
+                    using var tailPath = new SKPath();
                     if (right)
                     {
-                        tail_path.MoveTo(right2 - 24, bottomY - 6);
-                        tail_path.LineTo(right2 + 8, bottomY + 5);
-                        tail_path.LineTo(right2 - 3, bottomY - 19);
+                        tailPath.MoveTo(rightX - 24, bottomY - 6);
+                        tailPath.LineTo(rightX + 8, bottomY + 5);
+                        tailPath.LineTo(rightX - 3, bottomY - 19);
                     }
                     else
                     {
-                        tail_path.MoveTo(left + 24, bottomY - 6);
-                        tail_path.LineTo(left - 8, bottomY + 5);
-                        tail_path.LineTo(left + 3, bottomY - 19);
+                        tailPath.MoveTo(left + 24, bottomY - 6);
+                        tailPath.LineTo(left - 8, bottomY + 5);
+                        tailPath.LineTo(left + 3, bottomY - 19);
                     }
-                    tail_path.Close();
-                    canvas.DrawPath(tail_path, b);
+                    tailPath.Close();
+                    canvas.DrawPath(tailPath, b);
                 }
             }
 
@@ -505,26 +503,26 @@ internal static class Styles
             }
         }
 
-        var ida = new List<int>();
+        var sentIdx = new List<int>();
         for (int i = 3; i >= 0; i--)
-            if (idx - i >= 0) ida.Add(idx - i);
+            if (idx - i >= 0) sentIdx.Add(idx - i);
 
         float bottom = h * 0.6f;
         float y = bottom;
-        for (int k = ida.Count - 1; k >= 0; k--)
+        for (int k = sentIdx.Count - 1; k >= 0; k--)
         {
-            int li = ida[k];
+            int li = sentIdx[k];
             Bubble(lines[li].Text, y, blue, right: true, tail: li == idx);
             y -= Wrap(lines[li].Text, maxBubbleW, size).height + 5f;
         }
 
         y = bottom + 16;
-        var ida2 = new List<int>();
-        for (int i = 1; i <= 2 && idx + i < lines.Count; i++) ida2.Add(idx + i);
-        foreach (int li in ida2)
+        var nextIdx = new List<int>();
+        for (int i = 1; i <= 2 && idx + i < lines.Count; i++) nextIdx.Add(idx + i);
+        foreach (int li in nextIdx)
         {
             float hgt = Wrap(lines[li].Text, maxBubbleW, size).height;
-            Bubble(lines[li].Text, y + hgt, grey, right: false, tail: li == ida2[^1]);
+            Bubble(lines[li].Text, y + hgt, grey, right: false, tail: li == nextIdx[^1]);
             y += hgt + 5f;
         }
 
@@ -544,10 +542,10 @@ internal static class Styles
         float y = h * 0.5f - total / 2f;
         for (int i = 0; i < spans.Count; i++)
         {
-            double hue = Gfx.Prog(spans[i], pos);
-            bool active = hue > 0 && hue < 1;
+            double prog = Gfx.Prog(spans[i], pos);
+            bool active = prog > 0 && prog < 1;
             float size = active ? 51.24f : 42f;
-            var col = active ? player.Accent : hue >= 1 ? SKColors.White : new SKColor(255, 255, 255, 64);
+            var col = active ? player.Accent : prog >= 1 ? SKColors.White : new SKColor(255, 255, 255, 64);
             if (active)
             {
                 float ww = Gfx.Measure(spans[i].Text, Gfx.Bold, size);
@@ -627,8 +625,8 @@ internal static class Styles
             for (int i = 0; i < spans.Count; i++)
             {
                 float ww = Gfx.Measure(spans[i].Text, Gfx.Bold, size);
-                double hue = li < idx ? 1 : li > idx ? 0 : Gfx.Prog(spans[i], pos);
-                if (li == idx && hue > 0 && hue < 1)
+                double prog = li < idx ? 1 : li > idx ? 0 : Gfx.Prog(spans[i], pos);
+                if (li == idx && prog > 0 && prog < 1)
                 {
                     using (var box = new SKPaint { Color = SKColors.White, IsAntialias = true })
                     {
@@ -638,7 +636,7 @@ internal static class Styles
                 }
                 else
                 {
-                    byte a = hue >= 1 ? (byte)255 : ghostAlpha;
+                    byte a = prog >= 1 ? (byte)255 : ghostAlpha;
                     Gfx.Text(canvas, spans[i].Text, x, baseline, Gfx.Bold, size, new SKColor(255, 255, 255, a));
                 }
                 x += ww + space;
@@ -686,9 +684,9 @@ internal static class Styles
         {
             double t = spans.Count <= 1 ? 0.5 : (i + 0.5) / spans.Count;
             var p = Point(t);
-            double hue = Gfx.Prog(spans[i], pos);
-            using (var node = new SKPaint { Color = hue > 0 ? player.Accent : new SKColor(120, 118, 120), IsAntialias = true })
-                canvas.DrawCircle(p, hue > 0 && hue < 1 ? 8f : 5.5f, node);
+            double prog = Gfx.Prog(spans[i], pos);
+            using (var node = new SKPaint { Color = prog > 0 ? player.Accent : new SKColor(120, 118, 120), IsAntialias = true })
+                canvas.DrawCircle(p, prog > 0 && prog < 1 ? 8f : 5.5f, node);
 
             var ww = Gfx.Measure(spans[i].Text, Gfx.Bold, 33f);
             bool left = i % 2 == 0;
@@ -696,7 +694,7 @@ internal static class Styles
             float y = p.Y + (left ? -18 : 30);
             float baseline = y - (asc + desc) / 2;
             Gfx.Text(canvas, spans[i].Text, x, baseline, Gfx.Bold, 33f,
-                     hue >= 1 ? SKColors.White : new SKColor(255, 255, 255, 110));
+                     prog >= 1 ? SKColors.White : new SKColor(255, 255, 255, 110));
         }
     }
 
@@ -740,11 +738,11 @@ internal static class Styles
             float rr = 44f + i * (maxR - 60f) / Math.Max(spans.Count, 1);
             float x = cx + (float)Math.Cos(a) * rr;
             float y = cy + (float)Math.Sin(a) * rr;
-            double hue = Gfx.Prog(spans[i], pos);
+            double prog = Gfx.Prog(spans[i], pos);
             var ww = Gfx.Measure(spans[i].Text, Gfx.Bold, 31f);
             var (asc, desc) = Gfx.Metrics(Gfx.Bold, 31f);
             float baseline = y - (asc + desc) / 2;
-            var col = hue >= 1 ? SKColors.White : hue > 0 ? player.Accent : new SKColor(255, 255, 255, 96);
+            var col = prog >= 1 ? SKColors.White : prog > 0 ? player.Accent : new SKColor(255, 255, 255, 96);
             Gfx.Text(canvas, spans[i].Text, x - ww / 2, baseline, Gfx.Bold, 31f, col);
         }
     }
