@@ -66,7 +66,7 @@ public sealed class BeatEngine : IDisposable
     public double FullLevel => Math.Clamp(_fullSmooth * 1.8, 0, 1);
     public bool Running { get; private set; }
 
-    private readonly System.Diagnostics.Stopwatch _clock = System.Diagnostics.Stopwatch.StartNew();
+    private readonly Stopwatch _clock = Stopwatch.StartNew();
     private WasapiLoopbackCapture? _capture;
     private double _avgBass = 0;
     private double _lastBeatAt = -10;

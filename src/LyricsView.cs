@@ -342,11 +342,11 @@ public sealed class LyricsView : Control
                 float target = 64f * (0.42f + 0.95f * (float)near);
                 // Damped spring per word rather than a recomputed curve, so a missed
                 // frame or a long line can never snap a word to final size.
-                _springV![i] += (target - _springX![i]) * 0.16f;
+                _springV![i] += (target - _springX[i]) * 0.16f;
                 // The damping of 0.72 removes 28% of the velocity each frame, which keeps the
                 // overshoot small.
-                _springV![i] *= 0.72f;
-                _springX![i] += _springV![i];
+                _springV[i] *= 0.72f;
+                _springX[i] += _springV[i];
                 growS[i] = _springX[i];
                 growW[i] = Measure(spans[i].Text, Gfx.Bold, growS[i]);
                 normal += growW[i] + 64f * 0.34f;
@@ -474,11 +474,11 @@ public sealed class LyricsView : Control
                 string? icon = IconMap.For(span.Text);
                 if (icon != null)
                 {
-                    float istep = 58 * fit * 0.52f;
-                    using var fi = new SKFont(Emoji, istep, 1, 0);
+                    float isz = 58 * fit * 0.52f;
+                    using var fi = new SKFont(Emoji, isz, 1, 0);
                     using var ip = new SKPaint { Color = new SKColor(255, 255, 255, (byte)(p > 0 ? 235 : 110)), IsAntialias = true };
-                    float iw = Measure(icon, Emoji, istep);
-                    var (ia, id) = Metrics(Emoji, istep);
+                    float iw = Measure(icon, Emoji, isz);
+                    var (ia, id) = Metrics(Emoji, isz);
                     canvas.DrawText(icon, x + wordW[n] / 2 - iw / 2,
                         baseY - 58 * fit * 0.92f - (ia + id) / 2, fi, ip);
                 }

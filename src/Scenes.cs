@@ -196,7 +196,7 @@ internal static class Scenes
         Blob(canvas, w * (0.72f + 0.06f * (float)Math.Cos(time * 0.045 + 3)), h * (0.60f + 0.07f * (float)Math.Sin(time * 0.055 + 1)), a * 0.75f, player.Accent2.WithAlpha(58));
         Blob(canvas, w * (0.55f), h * (0.20f + 0.04f * (float)Math.Sin(time * 0.07)), a * 0.50f, Lerp(player.Accent, SKColors.White, 0.25).WithAlpha(36));
         // a few stable white stars over the color field
-        foreach (var s in System.Linq.Enumerable.Take(Stars, 60))
+        foreach (var s in Stars.Take(60))
         {
             double tw = 0.4 + 0.6 * Math.Abs(Math.Sin(time * s.Tw + s.Phase));
             using var pt = new SKPaint

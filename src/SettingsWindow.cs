@@ -15,7 +15,7 @@ public sealed class SettingsWindow : Window
         AppIcon.Apply(this);
         Title = "LyrAh Settings";
         Width = 430;
-        SizeToContent = Avalonia.Controls.SizeToContent.Height;
+        SizeToContent = SizeToContent.Height;
         CanResize = false;
         Background = new SolidColorBrush(Color.FromRgb(18, 18, 26));
         Foreground = Brushes.White;
@@ -25,9 +25,9 @@ public sealed class SettingsWindow : Window
 
         panel.Children.Add(SettingLabel("Style"));
         panel.Children.Add(SettingCombo(
-            StageWindow.StyleList.Select(s => s.Item2).ToArray(),
-            StageWindow.StyleList.First(s => s.Item1 == stage.CurrentStyle).Item2,
-            name => stage.ApplyStyle(StageWindow.StyleList.First(s => s.Item2 == name).Item1)));
+            StageWindow.StyleList.Select(s => s.Label).ToArray(),
+            StageWindow.StyleList.First(s => s.Id == stage.CurrentStyle).Label,
+            name => stage.ApplyStyle(StageWindow.StyleList.First(s => s.Label == name).Id)));
 
         panel.Children.Add(SettingLabel("Font"));
         panel.Children.Add(SettingCombo(Gfx.FontFamilies, stage.CurrentFont, stage.ApplyFont));

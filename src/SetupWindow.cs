@@ -72,8 +72,8 @@ public sealed class SetupWindow : Window
         };
         // The advanced section starts collapsed only when some Client ID (pasted or built in) is
         // already available; the intro text below also depends on this.
-        var claimed = !string.IsNullOrWhiteSpace(Spotify.EffectiveClientId(cfg));
-        _advanced.IsExpanded = !claimed;   // open it only when there's no app yet
+        var hasClientId = !string.IsNullOrWhiteSpace(Spotify.EffectiveClientId(cfg));
+        _advanced.IsExpanded = !hasClientId;   // open it only when there's no app yet
 
         var panel = new StackPanel { Margin = new Thickness(30), Spacing = 14 };
         panel.Children.Add(new TextBlock { Text = "LyrAh", FontSize = 30, FontWeight = FontWeight.SemiBold,
@@ -82,7 +82,7 @@ public sealed class SetupWindow : Window
         {
             TextWrapping = TextWrapping.Wrap,
             Foreground = new SolidColorBrush(Color.FromRgb(190, 188, 200)),
-            Text = claimed
+            Text = hasClientId
                 ? "One click: your browser opens, you approve, and LyrAh is connected."
                 : "Connect once and LyrAh remembers you. Expand Advanced below for the one-time setup.",
         });

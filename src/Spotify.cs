@@ -58,7 +58,7 @@ public sealed class Spotify
         using var listener = new HttpListener();
         // The listener must bind the same host and port as RedirectUri, or the browser redirect
         // finds nothing listening.
-        listener.Prefixes.Add("http://127.0.0.1" + ":8765/");
+        listener.Prefixes.Add("http://127.0.0.1:8765/");
         listener.Start();
 
         var url = Host("https://accounts.spotify.com") + "/authorize?response_type=code"
