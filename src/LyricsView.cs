@@ -368,10 +368,10 @@ public sealed class LyricsView : Control
                 uint g = state + (uint)i * 7919u;
                 // Words are spread from left to right between 13% and 87% of the width. A single
                 // word sits in the centre.
-                float left = spans.Count == 1 ? 0.5f : i / (float)(spans.Count - 1);
+                float along = spans.Count == 1 ? 0.5f : i / (float)(spans.Count - 1);
                 float jx = (NextRandom(ref g) % 1000) / 1000f - 0.5f;
                 float jy = (NextRandom(ref g) % 1000) / 1000f - 0.5f;
-                float px = w * (0.13f + 0.74f * left) + jx * w * 0.045f;
+                float px = w * (0.13f + 0.74f * along) + jx * w * 0.045f;
                 float py = cy + jy * h * 0.36f;
                 pts[i] = new SKPoint(px, py);
             }
@@ -400,7 +400,7 @@ public sealed class LyricsView : Control
                     : (pos - span.Start) / Math.Max(span.End - span.Start, 0.01);
                 bool sung = p >= 1, now = p > 0 && p < 1;
                 float wScaled = growW[i] * fit;
-                float left2 = pts[i].X - wScaled / 2;
+                float left = pts[i].X - wScaled / 2;
                 var (asc, des) = Metrics(Gfx.Bold, size);
                 float y = pts[i].Y - (asc + des) / 2;
 
@@ -417,19 +417,19 @@ public sealed class LyricsView : Control
                         Color = _player.Accent.WithAlpha(190), IsAntialias = true,
                         MaskFilter = SKMaskFilter.CreateBlur(SKBlurStyle.Normal, 13)
                     })
-                    canvas.DrawText(span.Text, left2, y, f, glow);
+                    canvas.DrawText(span.Text, left, y, f, glow);
                 }
                 using var ink = new SKPaint
                     { Color = new SKColor(255, 255, 255, (byte)(sung ? 235 : 92)), IsAntialias = true };
-                canvas.DrawText(span.Text, left2, y, f, ink);
+                canvas.DrawText(span.Text, left, y, f, ink);
                 if (now)
                 {
                     canvas.Save();
                     // Clips the bright copy to the sung fraction of the word's scaled width, which
                     // sweeps the highlight across the word from left to right.
-                    canvas.ClipRect(new SKRect(left2, 0, left2 + wScaled * (float)p, h), SKClipOperation.Intersect);
+                    canvas.ClipRect(new SKRect(left, 0, left + wScaled * (float)p, h), SKClipOperation.Intersect);
                     using var bright = new SKPaint { Color = SKColors.White, IsAntialias = true };
-                    canvas.DrawText(span.Text, left2, y, f, bright);
+                    canvas.DrawText(span.Text, left, y, f, bright);
                     canvas.Restore();
                 }
             }
